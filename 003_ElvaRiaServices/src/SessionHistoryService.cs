@@ -58,7 +58,7 @@ public sealed class SessionHistoryService
     private void OnFrame(object? sender, Core.DTOs.ScreenFramePayload frame)
     {
         // Only the viewer side keeps frames; the last decoded frame becomes the session thumbnail.
-        if (_sessions.Role != SessionRole.Viewer) return;
+        if (_sessions.Role != SessionRole.Controller) return;
         // A frame whose data is not valid Base64 is ignored and the previous frame is kept.
         try { lock (_jpegLock) { _lastJpeg = Convert.FromBase64String(frame.Data); } }
         catch { }
@@ -68,7 +68,7 @@ public sealed class SessionHistoryService
     {
         // Session details are captured at connect time because they may no longer be readable from
         // SessionService when the close event fires.
-        if (_sessions.State == SessionState.Connected &&
+        if (_sessions.State == SessionState.Active &&
             _sessions.Role != SessionRole.None &&
             !string.IsNullOrEmpty(_sessions.PeerPublicId))
         {

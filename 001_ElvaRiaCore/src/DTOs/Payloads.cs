@@ -19,11 +19,29 @@ public sealed class ScreenFramePayload
     public int MonitorIndex { get; set; }
 }
 
+/// <summary>
+/// X and Y are pixels of the remote frame; Delta is the wheel amount.
+/// </summary>
+public sealed class MouseEventPayload
+{
+    public string Action { get; set; } = "";
+    public int X { get; set; }
+    public int Y { get; set; }
+    public string? Button { get; set; }
+    public int Delta { get; set; }
+}
+
 public sealed class KeyboardEventPayload
 {
     public string Action { get; set; } = "";
     public int KeyCode { get; set; }
     public int Modifiers { get; set; }
+}
+
+/// <summary>Data is base64 PCM.</summary>
+public sealed class AudioFramePayload
+{
+    public string Data { get; set; } = "";
 }
 
 public sealed class ClipboardPayload

@@ -39,6 +39,15 @@ public sealed class SessionRequestPayload
     public string ResolvedSessionId => SessionId;
 }
 
+/// <summary>Relay → controller: the request is waiting for the target.</summary>
+public sealed class SessionPendingPayload
+{
+    public string SessionId { get; set; } = "";
+    public string ControllerPublicId { get; set; } = "";
+    public string? SessionType { get; set; }
+    public string? Status { get; set; }
+}
+
 /// <summary>Controlled → relay → controller: consent outcome.</summary>
 public sealed class SessionStatusPayload
 {

@@ -63,6 +63,17 @@ public enum MessageType
     Ping,
     Pong,
 
+    // Relay extras
+    PowerShellCommand,
+    PowerShellResult,
+    ClipboardSet,
+    ClipboardGet,
+    ClipboardContent,
+    Frame,
+    MonitorList,
+    MonitorSelect,
+    QualityChange,
+
     /// <summary>
     /// Last member, usable as a fallback for kinds this build does not recognize.
     /// </summary>

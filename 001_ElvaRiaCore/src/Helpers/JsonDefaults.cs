@@ -72,6 +72,7 @@ public sealed class MessageTypeJsonConverter : JsonConverter<MessageType>
         [MessageType.FilesyncConflict] = "filesync_conflict",
         [MessageType.FilesyncComplete] = "filesync_complete",
         [MessageType.FilesyncCancel] = "filesync_cancel",
+        [MessageType.AudioFrame] = "audio_frame",
         [MessageType.Ping] = "ping",
         [MessageType.Pong] = "pong"
     };

@@ -108,7 +108,7 @@ public abstract class WebSocketBase : IAsyncDisposable
     }
 
     public Task SendPingAsync(string deviceId, CancellationToken ct = default) =>
-        SendEnvelopeAsync(Envelope.Create(MessageType.Ping, deviceId), ct);
+        SendEnvelopeAsync(Envelope.Create(MessageType.Ping, deviceId, null, null), ct);
 
     protected void RaiseEnvelope(Envelope env)
     {

@@ -1,0 +1,5 @@
+namespace ElvaRia.Core.DTOs;
+
+public sealed class MediaConfigItem
+{
+}

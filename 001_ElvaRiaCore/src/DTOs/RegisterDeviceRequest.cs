@@ -1,0 +1,7 @@
+namespace ElvaRia.Core.DTOs;
+
+public sealed class RegisterDeviceRequest
+{
+    public string DeviceName { get; set; } = "";
+    public string AppVersion { get; set; } = "";
+}

@@ -1,0 +1,5 @@
+namespace ElvaRia.Services;
+
+public sealed class ClipboardService
+{
+}

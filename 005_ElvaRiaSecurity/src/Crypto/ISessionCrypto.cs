@@ -1,0 +1,5 @@
+namespace ElvaRia.Security.Crypto;
+
+public interface ISessionCrypto
+{
+}
