@@ -1,6 +1,6 @@
+using ElvaRia.App;
 using ElvaRia.Core.Models;
 using ElvaRia.RelayServer;
-using ElvaRia.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -30,7 +30,7 @@ public sealed class RelayFixture : IAsyncLifetime
     {
         if (!keepAppData) TestSetup.UseFreshAppData();
         var options = new ElvaRiaOptions { ApiBaseUrls = new[] { Url }, HeartbeatIntervalSeconds = 1, ReconnectDelaySeconds = 1 };
-        return new ServiceCollection().AddLogging().ConfigureElvaRia(options).AddElvaRiaServices().BuildServiceProvider();
+        return ConsoleClient.CreateServices(options, _ => { }).BuildServiceProvider();
     }
 
     public static async Task WaitUntil(Func<bool> condition, int seconds = 10)
