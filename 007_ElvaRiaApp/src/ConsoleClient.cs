@@ -72,10 +72,10 @@ public sealed class ConsoleClient
             {
                 case ["quit"]:
                     return false;
-                case ["connect", var id, var password, ..] when args.Length <= 4:
-                    await _sessions.RequestConnectionAsync(id, password, args.Length == 4 && args[3] == SessionTypes.ModeUnattended);
+                case ["connect", var id, var password, ..] when args is [_, _, _] or [_, _, _, SessionTypes.ModeUnattended]:
+                    await _sessions.RequestConnectionAsync(id, password, unattended: args.Length == 4);
                     break;
-                case ["accept", ..] when args.Length <= 2:
+                case ["accept"] or ["accept", "remember"]:
                     await _sessions.AcceptPendingAsync(remember: args is [_, "remember"]);
                     break;
                 case ["decline"]:
