@@ -70,6 +70,32 @@ public class SessionTests(RelayFixture relay) : IClassFixture<RelayFixture>
     }
 
     [Fact]
+    public async Task Session_socket_reconnects_after_the_server_drops_it_and_handles_each_frame_once()
+    {
+        await using var target = await StartDevice();
+        await using var controller = await StartDevice();
+        var sequences = new ConcurrentQueue<long>();
+        controller.Sessions.FrameReceived += (_, f) => sequences.Enqueue(f.Sequence);
+
+        await Connect(controller, target, target.Me.TempPassword);
+        await RelayFixture.WaitUntil(() => target.Sessions.PendingRequest is not null);
+        await target.Client.ExecuteAsync("accept");
+        await BothActive(controller, target);
+        var session = relay.State.FindSession(controller.Sessions.SessionId!)!;
+        await RelayFixture.WaitUntil(() => session.GetPeer(controller: true) is not null && !sequences.IsEmpty);
+
+        var dropped = session.GetPeer(controller: true)!;
+        dropped.Socket.Abort();
+        await RelayFixture.WaitUntil(() => session.GetPeer(controller: true) is { } p && p != dropped);
+        var before = sequences.Count;
+        await RelayFixture.WaitUntil(() => sequences.Count > before + 5);
+
+        Assert.Equal(SessionState.Active, controller.Sessions.State);
+        Assert.Equal(sequences.Count, sequences.Distinct().Count());
+        await EndAndWait(controller, target);
+    }
+
+    [Fact]
     public async Task Decline_closes_the_controllers_session()
     {
         await using var target = await StartDevice();
