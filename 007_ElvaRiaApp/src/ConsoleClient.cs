@@ -3,6 +3,7 @@ using ElvaRia.Core.DTOs;
 using ElvaRia.Core.Models;
 using ElvaRia.ScreenCapture.Services;
 using ElvaRia.ScreenStandIn;
+using ElvaRia.Security.Permissions;
 using ElvaRia.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -16,7 +17,7 @@ public sealed class ConsoleClient
 {
     public const string Help =
         "Commands: connect <public_id> <password> [unattended] | accept [remember] | decline | end\n" +
-        "          mouse <action> <x> <y> [button] | key <action> <key_code> [modifiers]\n" +
+        "          mouse <action> <x> <y> [button | wheel amount] | key <action> <key_code> [modifiers]\n" +
         "          unattended on <password> | unattended off | refresh | history | status | quit";
 
     private readonly IServiceProvider _services;
@@ -85,9 +86,12 @@ public sealed class ConsoleClient
                     await _sessions.EndSessionAsync();
                     break;
                 case ["mouse", var action, var x, var y, ..] when args.Length <= 5:
+                    var wheel = action == "wheel";
                     await _sessions.SendMouseAsync(new MouseEventPayload
                     {
-                        Action = action, X = int.Parse(x), Y = int.Parse(y), Button = args.Length == 5 ? args[4] : null
+                        Action = action, X = int.Parse(x), Y = int.Parse(y),
+                        Button = args.Length == 5 && !wheel ? args[4] : null,
+                        Delta = args.Length == 5 && wheel ? int.Parse(args[4]) : 0
                     });
                     break;
                 case ["key", var action, var keyCode, ..] when args.Length <= 4:
@@ -131,6 +135,13 @@ public sealed class ConsoleClient
 
     private void OnIncomingSession(object? sender, SessionRequestPayload request)
     {
+        // SessionService accepts a remembered device by itself; read before its accept rewrites the file.
+        if (_services.GetRequiredService<IPermissionStore>().IsTrustedAsync(request.ResolvedFromPublicId).GetAwaiter().GetResult())
+        {
+            _out.WriteLine($"Session from remembered device {request.ResolvedFromPublicId}: accepting.");
+            return;
+        }
+
         // The server already checked the unattended password; nothing else accepts such a request.
         if (request.Mode == SessionTypes.ModeUnattended)
         {

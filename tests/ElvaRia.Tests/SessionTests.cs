@@ -126,6 +126,15 @@ public class SessionTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await Connect(controller, target, target.Me.TempPassword);
         await BothActive(controller, target);
         await EndAndWait(controller, target);
+
+        // An unattended request from it is accepted once, and the session carries frames.
+        await target.Client.ExecuteAsync("unattended on s3cret");
+        await Connect(controller, target, "s3cret", "unattended");
+        await BothActive(controller, target);
+        var frames = controller.Client.FramesReceived;
+        await RelayFixture.WaitUntil(() => controller.Client.FramesReceived > frames + 5);
+        Assert.Contains("Session from remembered device", target.Output.ToString());
+        await EndAndWait(controller, target);
     }
 
     [Fact]
