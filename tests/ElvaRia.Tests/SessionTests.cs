@@ -135,6 +135,37 @@ public class SessionTests(RelayFixture relay) : IClassFixture<RelayFixture>
         await RelayFixture.WaitUntil(() => controller.Client.FramesReceived > frames + 5);
         Assert.Contains("Session from remembered device", target.Output.ToString());
         await EndAndWait(controller, target);
+
+        // An automatic accept that the relay refuses ends the request instead of leaving it pending.
+        var atRelay = relay.State.Find(target.Me.PublicId)!;
+        relay.State.RenewCredentials(atRelay);
+        var remembered = target.Output.ToString().Split("Session from remembered device").Length;
+        await Connect(controller, target, atRelay.TempPassword);
+        await RelayFixture.WaitUntil(() => target.Output.ToString().Split("Session from remembered device").Length > remembered);
+        await RelayFixture.WaitUntil(() => target.Sessions.State == SessionState.Idle);
+    }
+
+    [Fact]
+    public async Task Request_during_a_running_session_leaves_that_session_running()
+    {
+        await using var target = await StartDevice();
+        await using var controller = await StartDevice();
+        await using var other = await StartDevice();
+        var requests = 0;
+        target.Services.GetRequiredService<PresenceService>().DeviceSocket.SessionRequestReceived += (_, _) => Interlocked.Increment(ref requests);
+
+        await Connect(controller, target, target.Me.TempPassword);
+        await RelayFixture.WaitUntil(() => target.Sessions.PendingRequest is not null);
+        await target.Client.ExecuteAsync("accept");
+        await BothActive(controller, target);
+        var sessionId = target.Sessions.SessionId;
+
+        await Connect(other, target, target.Me.TempPassword);
+        await RelayFixture.WaitUntil(() => requests == 2);
+        Assert.Equal((SessionState.Active, SessionRole.Target, sessionId),
+            (target.Sessions.State, target.Sessions.Role, target.Sessions.SessionId));
+        Assert.DoesNotContain($"Incoming session from {other.Me.PublicId}", target.Output.ToString());
+        await EndAndWait(controller, target);
     }
 
     [Fact]
