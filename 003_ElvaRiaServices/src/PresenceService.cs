@@ -173,13 +173,16 @@ public sealed class PresenceService : IAsyncDisposable
         // The token is cancelled first so the worker stops reading the queue before the socket it
         // watches is disposed.
         _lifetimeCts?.Cancel();
-        _heartbeat?.Dispose();
 
         if (_reconnectWorker != null)
         {
             try { await _reconnectWorker; }
             catch (OperationCanceledException) { }
         }
+
+        // Disposed once the worker has stopped, so a reconnect it just finished can't leave a new
+        // heartbeat running.
+        _heartbeat?.Dispose();
 
         _lifetimeCts?.Dispose();
         await _ws.DisposeAsync();

@@ -24,6 +24,8 @@ public sealed class SessionHistoryService
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
     private readonly object _jpegLock = new();
+    // One load or save at a time changes the list and writes the file.
+    private readonly SemaphoreSlim _entriesGate = new(1, 1);
     private readonly SessionService _sessions;
     private readonly ILogger<SessionHistoryService> _log;
 
@@ -125,6 +127,8 @@ public sealed class SessionHistoryService
             catch (Exception ex) { _log.LogWarning(ex, "Falha ao salvar thumbnail da sessão {Id}", entry.Id); }
         }
 
+        // Nothing up to the release throws: PersistAsync logs its own failures.
+        await _entriesGate.WaitAsync();
         // Keeps one entry per peer, compared case-insensitively; the older entry and its thumbnail
         // file are removed.
         var existing = _entries.FirstOrDefault(e =>
@@ -142,11 +146,14 @@ public sealed class SessionHistoryService
         if (_entries.Count > 50) _entries.RemoveRange(50, _entries.Count - 50);
 
         await PersistAsync();
+        _entriesGate.Release();
         HistoryChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private async Task LoadAsync()
     {
+        // Taken before the constructor returns, so a save waits for the load.
+        await _entriesGate.WaitAsync();
         try
         {
             if (!File.Exists(HistFile)) return;
@@ -181,6 +188,7 @@ public sealed class SessionHistoryService
             // next save.
             _entries = new();
         }
+        finally { _entriesGate.Release(); }
 
         HistoryChanged?.Invoke(this, EventArgs.Empty);
     }
