@@ -183,10 +183,13 @@ public sealed class ApiEndpointResolver : IApiEndpointResolver
             var raw = await response.Content.ReadAsStringAsync(ct);
             return (false, $"HTTP {statusCode} mas serviço não saudável: {raw}");
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (TaskCanceledException)
         {
-            // Covers the client timeout. A cancelled ct also lands here and is reported the same
-            // way.
+            // Covers the client timeout; the caller's own cancellation is passed on above.
             return (false, "timeout (15s)");
         }
         catch (HttpRequestException ex)

@@ -212,10 +212,12 @@ public abstract class WebSocketBase : IAsyncDisposable
 
     private async Task<bool> TrySendBytesAsync(byte[] bytes, CancellationToken ct)
     {
-        // Never sends on a socket that is not Open or has been set to null.
+        // Never sends on a socket that is not Open or has been set to null. A loop whose token is
+        // cancelled may already see the next connection's socket, which it must leave alone.
         if (Socket?.State != WebSocketState.Open)
         {
-            await HandleConnectionLostAsync(intentional: false);
+            if (!ct.IsCancellationRequested)
+                await HandleConnectionLostAsync(intentional: false);
             return false;
         }
 
@@ -225,7 +227,7 @@ public abstract class WebSocketBase : IAsyncDisposable
             await Socket!.SendAsync(bytes, WebSocketMessageType.Text, endOfMessage: true, ct);
             return true;
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        catch (Exception) when (ct.IsCancellationRequested)
         {
             return false;
         }
